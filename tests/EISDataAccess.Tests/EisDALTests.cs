@@ -88,9 +88,9 @@ namespace EISDataAccess.Tests
         }
 
         [Fact]
-        public void UpdateDataOfAListKeepsNothingWhenOneDataSetFails()
+        public void UpdateDataOfAListSavesAllOrNothing()
         {
-            EisDAL.UpdateData(Add(20, "Gus"));
+            EisDAL.UpdateData(new List<DataSet> { Add(20, "Gus"), Add(22, "Ivy") });
             CustomerData stale = Get(20);
             CustomerData deleted = Get(20);
             deleted.Tables["Customer"].Rows[0].Delete();
@@ -99,6 +99,7 @@ namespace EISDataAccess.Tests
 
             Assert.Throws<DBConcurrencyException>(() => EisDAL.UpdateData(new List<DataSet> { Add(21, "Hal", "nuts"), stale }));
 
+            Assert.Equal(new[] { "Customer:22,Ivy" }, Rows(Get(22)));
             Assert.Empty(Rows(Get(21)));
         }
 
