@@ -73,7 +73,7 @@ namespace MinoTia.EIS.DAL
                 try
                 {
                     if (UseSecurityContext)
-                        ContextWriter.WriteContext((SqlConnection)adapter.SelectCommand.Connection);
+                        ContextWriter.WriteContext(adapter.SelectCommand.Connection);
 
                     // for long pools of days
                     if (timeOut > 0)
@@ -84,7 +84,7 @@ namespace MinoTia.EIS.DAL
                 finally
                 {
                     if (UseSecurityContext)
-                        ContextWriter.ClearContext((SqlConnection)adapter.SelectCommand.Connection);
+                        ContextWriter.ClearContext(adapter.SelectCommand.Connection);
 
                     // Reset it!!!
                     adapter.SelectCommand.CommandTimeout = commandTimeout;
@@ -126,14 +126,14 @@ namespace MinoTia.EIS.DAL
                 try
                 {
                     if (UseSecurityContext)
-                        ContextWriter.WriteContext((SqlConnection)adapter.SelectCommand.Connection);
+                        ContextWriter.WriteContext(adapter.SelectCommand.Connection);
 
                 adapter.Fill(dsData);
                 }
                 finally
                 {
                     if (UseSecurityContext)
-                        ContextWriter.ClearContext((SqlConnection)adapter.SelectCommand.Connection);
+                        ContextWriter.ClearContext(adapter.SelectCommand.Connection);
                 }
             }
             finally
@@ -192,14 +192,14 @@ namespace MinoTia.EIS.DAL
                         try
                         {
                             if (UseSecurityContext)
-                        ContextWriter.WriteContext((SqlConnection)connection);
+                        ContextWriter.WriteContext(connection);
 
                     adapter.Update(dsData, tableName);
                 }
                         finally
                         {
                             if (UseSecurityContext)
-                                ContextWriter.ClearContext((SqlConnection)connection);
+                                ContextWriter.ClearContext(connection);
                         }
                     }
 
@@ -270,11 +270,11 @@ namespace MinoTia.EIS.DAL
                                 if (UseSecurityContext)
                                 {
                                     if (connectionUpd != null)
-                                        ContextWriter.WriteContext((SqlConnection)connectionUpd);
+                                        ContextWriter.WriteContext(connectionUpd);
                                     if (connectionIns != null)
-                                        ContextWriter.WriteContext((SqlConnection)connectionIns);
+                                        ContextWriter.WriteContext(connectionIns);
                                     if (connectionDel != null)
-                                        ContextWriter.WriteContext((SqlConnection)connectionDel);
+                                        ContextWriter.WriteContext(connectionDel);
                                 }
 
                                 adapter.Update(_dSetData, tableName);
@@ -284,11 +284,11 @@ namespace MinoTia.EIS.DAL
                                 if (UseSecurityContext)
                                 {
                                     if (connectionUpd != null)
-                                        ContextWriter.ClearContext((SqlConnection)connectionUpd);
+                                        ContextWriter.ClearContext(connectionUpd);
                                     if (connectionIns != null)
-                                        ContextWriter.ClearContext((SqlConnection)connectionIns);
+                                        ContextWriter.ClearContext(connectionIns);
                                     if (connectionDel != null)
-                                        ContextWriter.ClearContext((SqlConnection)connectionDel);
+                                        ContextWriter.ClearContext(connectionDel);
                                 }
                             }
                         }
