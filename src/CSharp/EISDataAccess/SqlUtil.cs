@@ -56,7 +56,7 @@ namespace MinoTia.EIS.DAL
 
                 // get the table name
                 string sReference = dsData.ToString();
-                string[] tableNames = (adapterRepository.GetTableNames(sReference));
+                string[] tableNames = adapterRepository.GetTableNames(sReference);
                 SqlDataAdapter adapter = adapterRepository.GetDataAdapter(sReference, tableNames[0]);
 
                 if (adapter.SelectCommand.Parameters.Count > 0)
@@ -109,7 +109,7 @@ namespace MinoTia.EIS.DAL
             // get the table name
             string sReference = dsData.ToString();
             AdapterRepository adapterRepository = AdapterRepository.Instance(_assemblyPath);
-            string[] tableNames = (adapterRepository.GetTableNames(sReference));
+            string[] tableNames = adapterRepository.GetTableNames(sReference);
             SqlDataAdapter adapter = adapterRepository.GetDataAdapter(sReference, tableNames[0]);
  
             if (adapter.SelectCommand.Parameters.Count > 0)
@@ -235,7 +235,7 @@ namespace MinoTia.EIS.DAL
                 // get the table
                 string _sReference = _dSetData.ToString();
                         AdapterRepository repository = AdapterRepository.Instance(_assemblyPath);
-                string[] tableNames = (repository.GetTableNames(_sReference));
+                string[] tableNames = repository.GetTableNames(_sReference);
                         foreach (string tableName in tableNames)
                         {
                             SqlDataAdapter adapter = repository.GetDataAdapter(_sReference, tableName);
